@@ -82,7 +82,6 @@ namespace FirmaSAT
         {
             switch (code)
             {
-                case 0: return "OK";
                 case 1: return "No se pudo leer un archivo";
                 case 2: return "La llave privada no abre con esa contrasena";
                 case 3: return "El XML no es valido";
