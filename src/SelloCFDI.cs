@@ -19,8 +19,8 @@ namespace SelloCFDI
         public string ObtenerCadenaOriginal(string rutaXml, string rutaXslt)
         {
             var xslt = new XslCompiledTransform();
-            using (var lector = XmlReader.Create(File.OpenRead(rutaXslt)))
-                xslt.Load(lector);
+            using (var archivo = File.OpenRead(rutaXslt))
+                xslt.Load(XmlReader.Create(archivo));
             var cadena = new StringWriter();
             xslt.Transform(rutaXml, null, cadena);
             return cadena.ToString();
