@@ -59,15 +59,14 @@ class PacServer
     static string Operacion(XElement operacion)
     {
         string[] argumentos = operacion.Elements().Select(e => e.Value).ToArray();
-        string resultado;
-        switch (operacion.Name.LocalName)
+        string nombre = operacion.Name.LocalName, resultado;
+        switch (nombre)
         {
             case "TimbradoCFDStrXML": resultado = Timbra(argumentos[0]); break;
             case "EnviarXmlCancelacionCFDIUsr": resultado = Cancela(Encoding.UTF8.GetString(Convert.FromBase64String(argumentos[0]))); break;
             case "ConsultaCancelacionCFDIUsr": resultado = Acuse(operacion.Elements().First().Elements().Select(e => e.Value)); break;
-            default: throw new InvalidOperationException("Operacion desconocida: " + operacion.Name.LocalName);
+            default: throw new InvalidOperationException("Operacion desconocida: " + nombre);
         }
-        string nombre = operacion.Name.LocalName;
         return new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap),
             new XElement(Soap + "Body", new XElement(Tempuri + (nombre + "Response"), new XElement(Tempuri + (nombre + "Result"), resultado)))).ToString();
     }
@@ -125,8 +124,10 @@ class PacServer
             {
                 estatus = timbrado.Cancelado ? "202" : "201";
                 if (!timbrado.Cancelado)
+                {
+                    timbrado.Cancelado = true;
                     timbrado.FechaCancelacion = DateTime.Now;
-                timbrado.Cancelado = true;
+                }
             }
             respuesta.Add(new XElement("Folios", new XElement("UUID", uuid), new XElement("EstatusUUID", estatus)));
         }
