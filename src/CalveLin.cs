@@ -222,8 +222,8 @@ namespace CalveLin
                                 }
                                 else
                                 {
-                                    this.Ack = "<cfdi:Complemento>" + this.Ack;
-                                    this.Ack = cfdi.Replace("<cfdi:Complemento>", this.Ack);
+                                    this.Ack = "<retenciones:Complemento>" + this.Ack;
+                                    this.Ack = cfdi.Replace("<retenciones:Complemento>", this.Ack);
                                 }
                             }
                             else
@@ -274,14 +274,14 @@ namespace CalveLin
             string archivoFirmado;
             string logPath;
 
-            // The file must already be signed, since nothing is signed here. It is read whole to
-            // look for a Complemento, and read again through a stream for sending.
-            string cfdiFirmado = File.ReadAllText(mRutaArchivo);
-            string rutaxml = mRutaArchivo;
-            archivoFirmado = Path.GetDirectoryName(rutaxml) + "\\" + Path.GetFileNameWithoutExtension(rutaxml) + ".xml";
-            
             try
             {
+                // The file must already be signed, since nothing is signed here. It is read whole to
+                // look for a Complemento, and read again through a stream for sending.
+                string cfdiFirmado = File.ReadAllText(mRutaArchivo);
+                string rutaxml = mRutaArchivo;
+                archivoFirmado = Path.GetDirectoryName(rutaxml) + "\\" + Path.GetFileNameWithoutExtension(rutaxml) + ".xml";
+
                 string cadenaOriginal;
                 cadenaOriginal = Sat.MakePipeStringFromXml(archivoFirmado);
 
@@ -338,13 +338,16 @@ namespace CalveLin
                         {
                             this.Ack = this.Ack + "</retenciones:Complemento>";
                             this.Ack = cfdi.Replace("</retenciones:Complemento>", this.Ack);
-                            logPath = Application.StartupPath + "\\Log_AckPAC2.txt";
-                            this.Modulo.ConstruirArchivoTexto(logPath, this.Ack, ref this.mDescripcionError);
+                            if (mGuardarLog)
+                            {
+                                logPath = Application.StartupPath + "\\Log_AckPAC2.txt";
+                                this.Modulo.ConstruirArchivoTexto(logPath, this.Ack, ref this.mDescripcionError);
+                            }
                         }
                         else
                         {
-                            this.Ack = "<cfdi:Complemento>" + this.Ack;
-                            this.Ack = cfdi.Replace("<cfdi:Complemento>", this.Ack);
+                            this.Ack = "<retenciones:Complemento>" + this.Ack + "</retenciones:Complemento></retenciones:Retenciones>";
+                            this.Ack = cfdi.Replace("</retenciones:Retenciones>", this.Ack);
                             if (mGuardarLog)
                             {
                                 logPath = Application.StartupPath + "\\Log_AckPAC3.txt";
@@ -430,7 +433,7 @@ namespace CalveLin
                 if (xmlBytes.Length != 0)
                 {
                     if (mModoPruebas)
-                        ws.Url = mRutaCancelaProd;
+                        ws.Url = mRutaCancelaPruebas;
                     else
                         ws.Url = mRutaCancelaProd;
                     System.Net.ServicePointManager.Expect100Continue = false;

@@ -86,13 +86,14 @@ public class TrabajosTests : IClassFixture<PacFixture>, IDisposable
     }
 
     [Fact]
-    public void SoloTimbrar_con_rechazo_del_pac_no_escribe_nada()
+    public void SoloTimbrar_reporta_el_rechazo_del_pac_y_el_archivo_que_falta()
     {
         string antes = File.ReadAllText(Ruta("cfdi40.xml"));
         string salida = SoloTimbrar(Ruta("cfdi40.xml"));
 
         Assert.Equal("El comprobante no esta sellado", Campo(salida, "DescripcionError"));
         Assert.Equal(antes, File.ReadAllText(Ruta("cfdi40.xml")));
+        Assert.Contains("noexiste.xml", Campo(SoloTimbrar(Ruta("noexiste.xml")), "DescripcionError"));
     }
 
     [Fact]
@@ -105,6 +106,20 @@ public class TrabajosTests : IClassFixture<PacFixture>, IDisposable
         string cfdi = File.ReadAllText(Ruta("cfdi40.xml"));
         Assert.Single(Regex.Matches(cfdi, "<cfdi:Complemento>"));
         Assert.Matches("<cfdi:Complemento><implocal:ImpuestosLocales[^>]*/>" + Timbre + "[^>]*/></cfdi:Complemento></cfdi:Comprobante>", cfdi);
+    }
+
+    [Fact]
+    public void Las_retenciones_llevan_el_timbre_en_su_complemento()
+    {
+        // Timbrar with a Complemento already there, SoloTimbrar with none.
+        File.Copy(Ruta("retenciones20.xml"), Ruta("sin_complemento.xml"));
+        File.WriteAllText(Ruta("retenciones20.xml"), File.ReadAllText(Ruta("retenciones20.xml")).Replace("</retenciones:Retenciones>",
+            "<retenciones:Complemento></retenciones:Complemento></retenciones:Retenciones>"));
+        Ejecuta("User=demo|Pwd=demo|ModoPruebas=true|RutaArchivo=" + Ruta("retenciones20.xml") + Llaves(), "Timbrar");
+        SoloTimbrar(Firmado("sin_complemento.xml"));
+
+        foreach (string archivo in new[] { "retenciones20.xml", "sin_complemento.xml" })
+            Assert.Matches("<retenciones:Complemento>" + Timbre + "[^>]*/></retenciones:Complemento></retenciones:Retenciones>", File.ReadAllText(Ruta(archivo)));
     }
 
     [Fact]
@@ -133,6 +148,7 @@ public class TrabajosTests : IClassFixture<PacFixture>, IDisposable
     [Fact]
     public void Cancelar_un_cfdi_timbrado_escribe_el_acuse()
     {
+        // Stamped and cancelled in test mode: only the PAC's test environment knows the UUID.
         SoloTimbrar(Firmado());
         string uuid = (string)XElement.Load(Ruta("cfdi40.xml")).Descendants().Single(e => e.Name.LocalName == "TimbreFiscalDigital").Attribute("UUID");
 

@@ -1,6 +1,7 @@
 // Stand-in for the stamping provider (PAC): an HttpListener server on loopback that stamps, cancels,
 // answers acknowledgment queries (SOAP, namespace http://tempuri.org/) and CFDI status queries
-// (REST, JSON), keeping in memory what it stamped and cancelled.
+// (REST, JSON), keeping in memory what it stamped and cancelled. As with a real provider, its test
+// environment (paths under /pruebas/) and its production one know only what each stamped.
 // Start: mono PacServer.exe [prefix], by default http://localhost:8731/
 using System;
 using System.Collections.Concurrent;
@@ -16,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 class PacServer
 {
-    class Timbrado { public string Emisor, Receptor, Total; public bool Cancelado; public DateTime FechaCancelacion; }
+    class Timbrado { public string Emisor, Receptor, Total; public bool Cancelado, Pruebas; public DateTime FechaCancelacion; }
 
     static readonly XNamespace Tempuri = "http://tempuri.org/", Soap = "http://schemas.xmlsoap.org/soap/envelope/";
     static readonly ConcurrentDictionary<string, Timbrado> Timbrados = new ConcurrentDictionary<string, Timbrado>(StringComparer.OrdinalIgnoreCase);
@@ -42,7 +43,7 @@ class PacServer
                     tipo = "application/json; charset=utf-8";
                 }
                 else
-                    respuesta = Operacion(XElement.Parse(peticion).Element(Soap + "Body").Elements().First());
+                    respuesta = Operacion(XElement.Parse(peticion).Element(Soap + "Body").Elements().First(), contexto.Request.Url.AbsolutePath.StartsWith("/pruebas/"));
             }
             catch (Exception ex)
             {
@@ -56,15 +57,15 @@ class PacServer
         }
     }
 
-    static string Operacion(XElement operacion)
+    static string Operacion(XElement operacion, bool pruebas)
     {
         string[] argumentos = operacion.Elements().Select(e => e.Value).ToArray();
         string nombre = operacion.Name.LocalName, resultado;
         switch (nombre)
         {
-            case "TimbradoCFDStrXML": resultado = Timbra(argumentos[0]); break;
-            case "EnviarXmlCancelacionCFDIUsr": resultado = Cancela(Encoding.UTF8.GetString(Convert.FromBase64String(argumentos[0]))); break;
-            case "ConsultaCancelacionCFDIUsr": resultado = Acuse(operacion.Elements().First().Elements().Select(e => e.Value)); break;
+            case "TimbradoCFDStrXML": resultado = Timbra(argumentos[0], pruebas); break;
+            case "EnviarXmlCancelacionCFDIUsr": resultado = Cancela(Encoding.UTF8.GetString(Convert.FromBase64String(argumentos[0])), pruebas); break;
+            case "ConsultaCancelacionCFDIUsr": resultado = Acuse(operacion.Elements().First().Elements().Select(e => e.Value), pruebas); break;
             default: throw new InvalidOperationException("Operacion desconocida: " + nombre);
         }
         return new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap),
@@ -81,7 +82,7 @@ class PacServer
         return elemento == null ? "" : (string)(elemento.Attribute(nombre) ?? elemento.Attribute(nombre.ToLower())) ?? "";
     }
 
-    static string Timbra(string xml)
+    static string Timbra(string xml, bool pruebas)
     {
         XElement comprobante;
         try { comprobante = XElement.Parse(xml); }
@@ -92,7 +93,7 @@ class PacServer
 
         string uuid = Guid.NewGuid().ToString().ToUpper(), fecha = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
         Func<string, XElement> hijo = nombre => comprobante.Descendants().FirstOrDefault(e => e.Name.LocalName == nombre);
-        Timbrados[uuid] = new Timbrado { Emisor = Atributo(hijo("Emisor"), "Rfc"), Receptor = Atributo(hijo("Receptor"), "Rfc"), Total = Atributo(comprobante, "Total") };
+        Timbrados[uuid] = new Timbrado { Emisor = Atributo(hijo("Emisor"), "Rfc"), Receptor = Atributo(hijo("Receptor"), "Rfc"), Total = Atributo(comprobante, "Total"), Pruebas = pruebas };
         byte[] cadena = Encoding.UTF8.GetBytes("||1.1|" + uuid + "|" + fecha + "|" + sello + "|" + NoCertificadoSat + "||");
         XNamespace tfd = "http://www.sat.gob.mx/TimbreFiscalDigital";
         var timbre = new XElement(tfd + "TimbreFiscalDigital", new XAttribute(XNamespace.Xmlns + "tfd", tfd),
@@ -102,8 +103,8 @@ class PacServer
         return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + timbre.ToString(SaveOptions.DisableFormatting);
     }
 
-    // 201: cancelled now; 202: cancelled before; 205: not stamped here for that issuer.
-    static string Cancela(string solicitud)
+    // 201: cancelled now; 202: cancelled before; 205: not stamped in this environment for that issuer.
+    static string Cancela(string solicitud, bool pruebas)
     {
         var doc = new XmlDocument { PreserveWhitespace = true };
         doc.LoadXml(solicitud);
@@ -120,7 +121,7 @@ class PacServer
         foreach (XmlElement folio in doc.GetElementsByTagName("Folio", doc.DocumentElement.NamespaceURI))
         {
             string uuid = folio.GetAttribute("UUID"), estatus = "205";
-            if (Timbrados.TryGetValue(uuid, out Timbrado timbrado) && timbrado.Emisor == rfcEmisor)
+            if (Timbrados.TryGetValue(uuid, out Timbrado timbrado) && timbrado.Pruebas == pruebas && timbrado.Emisor == rfcEmisor)
             {
                 estatus = timbrado.Cancelado ? "202" : "201";
                 if (!timbrado.Cancelado)
@@ -134,9 +135,9 @@ class PacServer
         return respuesta.ToString(SaveOptions.DisableFormatting);
     }
 
-    static string Acuse(System.Collections.Generic.IEnumerable<string> uuids)
+    static string Acuse(System.Collections.Generic.IEnumerable<string> uuids, bool pruebas)
     {
-        var cancelados = uuids.Where(u => Timbrados.TryGetValue(u, out Timbrado t) && t.Cancelado).ToList();
+        var cancelados = uuids.Where(u => Timbrados.TryGetValue(u, out Timbrado t) && t.Pruebas == pruebas && t.Cancelado).ToList();
         if (cancelados.Count == 0)
             return "<MasTimbrado />";
         Timbrado primero = Timbrados[cancelados[0]];
