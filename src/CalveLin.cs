@@ -415,13 +415,13 @@ namespace CalveLin
             try
             {
                 string typecfdi = "CFDI";
-                int SignApiRestxmlRetencion;
+                int retencion;
                 string xml = File.ReadAllText(mRutaXMLCFDI);
                 // The type sent with the seal is "Retencion" only when the word appears past index
                 // 1. Otherwise it stays "CFDI".
-                SignApiRestxmlRetencion = xml.IndexOf("Retenciones");
+                retencion = xml.IndexOf("Retenciones");
 
-                if (SignApiRestxmlRetencion > 1) {typecfdi = "Retencion";}
+                if (retencion > 1) {typecfdi = "Retencion";}
 
                 byte[] xmlBytes;
                 SelloCFDI.Cancelacion Sello = new SelloCFDI.Cancelacion();
@@ -527,7 +527,7 @@ namespace CalveLin
                     }
                     // Any match of "Retenciones" past index 0 forces the state to Cancelado,
                     // whatever the query service returned.
-                    if (SignApiRestxmlRetencion > 0) {
+                    if (retencion > 0) {
                         estado = "Cancelado";
                     }
 
@@ -592,7 +592,7 @@ namespace CalveLin
             string cadenaOriginal;
             string logPath;
             string rutaxml;
-            string rutaCSLT;
+            string rutaXSLT;
             string selloAuxPath = "";
             string certificadoAuxPath = "";
             int retenciones;
@@ -611,7 +611,7 @@ namespace CalveLin
                 retenciones = xml.IndexOf("retenciones:Retenciones");
                 if (retenciones > 0)
                 {
-                    rutaCSLT = Application.StartupPath + "\\XSLT\\retenciones.xslt";
+                    rutaXSLT = Application.StartupPath + "\\XSLT\\retenciones.xslt";
                     // Attribute names differ by document type: Sello and Cert for withholding
                     // documents, sello and certificado otherwise. "//@" sets every such attribute
                     // anywhere in the document.
@@ -620,12 +620,12 @@ namespace CalveLin
                 }
                 else
                 {
-                    rutaCSLT = Application.StartupPath + "\\XSLT\\cadenaoriginal_3_2.xslt";
+                    rutaXSLT = Application.StartupPath + "\\XSLT\\cadenaoriginal_3_2.xslt";
                     selloAuxPath = "//@sello";
                     certificadoAuxPath = "//@certificado";
                 }
                 // Paso 1.- Crear la cadena original
-                cadenaOriginal = sello.ObtenerCadenaOriginal(rutaxml, rutaCSLT);
+                cadenaOriginal = sello.ObtenerCadenaOriginal(rutaxml, rutaXSLT);
 
                 //Subir los sellos a tags especificos
                 //Sello
@@ -634,11 +634,11 @@ namespace CalveLin
                 sello.CertificadoBase64(mRutaCer, ref certificadoAux);
 
                 // Creating an XmlDocument object 
-                XmlDocument XDdd = new XmlDocument(); 
+                XmlDocument documento = new XmlDocument(); 
                 // Loading the XML file  
-                XDdd.Load(rutaxml);
+                documento.Load(rutaxml);
                 // Create navigator  
-                XPathNavigator navigator = XDdd.CreateNavigator();
+                XPathNavigator navigator = documento.CreateNavigator();
                 // Namespace manager to handle namespace
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(navigator.NameTable);
                 // Adding new namespace to Namespace Manager  
