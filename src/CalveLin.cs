@@ -248,10 +248,7 @@ namespace CalveLin
                             // document.
                             this.Modulo.ConstruirArchivoTexto(nuevaRuta, this.mack, ref this.mDescripcionError);
 
-                            if (mCFDSDK)
-                                this.mack = this.Ack;
-                            else
-                                this.mack = this.Ack;
+                            this.mack = this.Ack;
                         }
                     }
                     else
@@ -390,10 +387,7 @@ namespace CalveLin
                     // together with the addenda file.
                     this.Modulo.GuardarCFDIConAddenda(nuevaRuta, this.mRutaArchivoAddenda, this.mack, ref this.mDescripcionError);
 
-                    if (mCFDSDK)
-                        this.mack = this.Ack;
-                    else
-                        this.mack = this.Ack;
+                    this.mack = this.Ack;
 
                 }
             }
